@@ -251,11 +251,12 @@ namespace SomDaJanela
         private const float Knee = 0.9f;
 
         // O som de todos os programas tocando, fora os excluídos.
-        public static void Run(HashSet<uint> excludedPids, HashSet<string> excludedNames, bool verbose)
+        // Com named, só os programas dessa lista e os filhos deles.
+        public static void Run(HashSet<uint> excludedPids, HashSet<string> excludedNames, bool verbose, HashSet<string> named = null)
         {
-            var scanner = new Scanner(excludedPids, excludedNames, verbose);
+            var scanner = new Scanner(excludedPids, excludedNames, verbose, named);
             var count = scanner.Scan();
-            Program.Log.WriteLine("ok sistema " + count);
+            Program.Log.WriteLine((named == null ? "ok sistema " : "ok nomes ") + count);
 
             // Rescans when a session is created, or every 5 s at least. After the first call above
             // returns, Scan runs only on this thread, so Scanner state needs no lock; only the
@@ -422,6 +423,7 @@ namespace SomDaJanela
             private readonly HashSet<uint> excludedPids;
             private readonly HashSet<string> excludedNames;
             private readonly bool verbose;
+            private readonly HashSet<string> named;
             public AutoResetEvent SessionCreated { get { return notification.Created; } }
             private readonly IMMDeviceEnumerator devices = (IMMDeviceEnumerator)new MMDeviceEnumerator();
             private readonly Dictionary<uint, string> active = new Dictionary<uint, string>();
@@ -434,11 +436,12 @@ namespace SomDaJanela
             private int scans;
             private byte[] processBuffer = new byte[512 * 1024];
 
-            public Scanner(HashSet<uint> excludedPids, HashSet<string> excludedNames, bool verbose)
+            public Scanner(HashSet<uint> excludedPids, HashSet<string> excludedNames, bool verbose, HashSet<string> named)
             {
                 this.excludedPids = excludedPids;
                 this.excludedNames = excludedNames;
                 this.verbose = verbose;
+                this.named = named;
             }
 
             private void Tell(string line)
@@ -581,6 +584,7 @@ namespace SomDaJanela
                     if (!procs.TryGetValue(pid, out proc)) continue;
                     if (IsExcluded(pid)) { Tell("· " + pid + " " + proc.Name + ": excluído"); continue; }
                     if (toExcludeFrom.Contains(pid)) { Tell("· " + pid + " " + proc.Name + ": abriu um excluído"); continue; }
+                    if (named != null && !IsNamed(pid, procs)) { Tell("· " + pid + " " + proc.Name + ": fora da lista"); continue; }
                     playing.Add(pid);
                 }
                 // Dentro da árvore do programa, o mais alto é o dono: o programa
@@ -603,6 +607,22 @@ namespace SomDaJanela
                     if (!shadowed) roots.Add(pid);
                 }
                 return roots;
+            }
+
+            /// <summary>
+            /// True when the process's own image name, or an ancestor's, is in named. Stops at a
+            /// pid missing from the snapshot or at a repeat.
+            /// </summary>
+            private bool IsNamed(uint pid, Dictionary<uint, Proc> procs)
+            {
+                var walked = new HashSet<uint>();
+                Proc step;
+                while (walked.Add(pid) && procs.TryGetValue(pid, out step))
+                {
+                    if (named.Contains(step.Name)) return true;
+                    pid = step.Parent;
+                }
+                return false;
             }
 
             /// <summary>
