@@ -73,7 +73,9 @@ public class SomDaJanelaTests
         Thread.Sleep(1500);
         Assert.False(processo.HasExited);
 
-        File.WriteAllText(tabela, depois);
+        // Replaced in one step, so that the stand-in never reads a half-written table.
+        File.WriteAllText(tabela + ".nova", depois);
+        File.Replace(tabela + ".nova", tabela, null);
 
         Assert.Equal((esperado, "", mensagem), Fim(processo));
     }
