@@ -103,15 +103,16 @@ public sealed class Instalacao
             {
                 // The installer is looked at before the files, so that once it has left, what it
                 // wrote is already there to see.
-                bool instaladorRoda = Roda(nomeDoInstalador);
-                estado.AppFechou |= !Roda(nomeDoApp);
+                ILookup<string, int> rodando = Processos();
+                bool instaladorRoda = rodando.Contains(nomeDoInstalador);
+                estado.AppFechou |= !rodando.Contains(nomeDoApp);
                 if (instaladorRoda && !estado.InstaladorVisto)
                 {
                     estado.InstaladorVisto = true;
                     naFrente();
                 }
 
-                estado.DesinstaladorVisto |= outros.Any(Roda);
+                estado.DesinstaladorVisto |= outros.Any(rodando.Contains);
                 estado.ArquivosSairam |= !File.Exists(opcoes.App);
                 if (estado.ArquivosSairam)
                 {
@@ -129,7 +130,7 @@ public sealed class Instalacao
                     instaladorSaiu = DateTime.UtcNow;
                 }
 
-                estado.JanelaNova |= estado.AppNovo && JanelaDoApp();
+                estado.JanelaNova |= estado.AppNovo && JanelaDoApp(rodando[nomeDoApp]);
             }
             catch (IOException)
             {
@@ -166,15 +167,34 @@ public sealed class Instalacao
         fim(motivo);
     }
 
-    static bool Roda(string nome)
+    /// <summary>
+    /// One look at the running processes, by name: the pids of each.
+    /// </summary>
+    static ILookup<string, int> Processos()
     {
-        Process[] processos = Process.GetProcessesByName(nome);
+        Process[] processos = Process.GetProcesses();
+        ILookup<string, int> porNome = processos.ToLookup(Nome, processo => processo.Id, StringComparer.OrdinalIgnoreCase);
         foreach (Process processo in processos)
         {
             processo.Dispose();
         }
 
-        return processos.Length > 0;
+        return porNome;
+    }
+
+    /// <summary>
+    /// "" for a process that ended since the look.
+    /// </summary>
+    static string Nome(Process processo)
+    {
+        try
+        {
+            return processo.ProcessName;
+        }
+        catch (InvalidOperationException)
+        {
+            return "";
+        }
     }
 
     long Bytes() => new DirectoryInfo(pasta).EnumerateFiles("*", SearchOption.AllDirectories).Sum(arquivo => arquivo.Length);
@@ -182,15 +202,9 @@ public sealed class Instalacao
     /// <summary>
     /// A visible top-level window of a process with the app exe's name.
     /// </summary>
-    bool JanelaDoApp()
+    static bool JanelaDoApp(IEnumerable<int> doApp)
     {
-        HashSet<uint> pids = new HashSet<uint>();
-        foreach (Process processo in Process.GetProcessesByName(nomeDoApp))
-        {
-            pids.Add((uint)processo.Id);
-            processo.Dispose();
-        }
-
+        HashSet<uint> pids = new HashSet<uint>(doApp.Select(pid => (uint)pid));
         bool achou = false;
         Native.EnumWindows((janela, _) =>
         {
