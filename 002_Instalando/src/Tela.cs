@@ -23,7 +23,7 @@ public sealed class Tela : Form
     /// </summary>
     const int Moldura = 0x00CF0000;
 
-    const int DWMA_NCRENDERING_POLICY = 3;
+    const int DWMA_USE_IMMERSIVE_DARK_MODE = 20;
 
     const uint SWP_SHOWWINDOW = 0x0040;
 
@@ -90,7 +90,7 @@ public sealed class Tela : Form
         }
 
         int noEscuro = 1;
-        Native.DwmSetWindowAttribute(Handle, DWMA_NCRENDERING_POLICY, ref noEscuro, 4);
+        Native.DwmSetWindowAttribute(Handle, DWMA_USE_IMMERSIVE_DARK_MODE, ref noEscuro, 4);
     }
 
     protected override void WndProc(ref Message mensagem)
