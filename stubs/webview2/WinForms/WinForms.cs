@@ -1,5 +1,6 @@
 // Stand-in for the WebView2 package's Microsoft.Web.WebView2.WinForms, not a browser: only what
 // Tela.cs uses. It paints the page's text on its background.
+using System;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -21,7 +22,11 @@ public class WebView2 : Control
 
     public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
     {
-        CoreWebView2 = new CoreWebView2(acao => BeginInvoke(acao), novo =>
+        // Once the window is gone, the page's late lines are dropped.
+        CoreWebView2 = new CoreWebView2(acao =>
+        {
+            try { BeginInvoke(acao); } catch (InvalidOperationException) { }
+        }, novo =>
         {
             texto = novo;
             Invalidate();
