@@ -13,7 +13,7 @@ public static class Native
 
     public const int GWL_STYLE = -16;
 
-    public const int DWMA_WINDOW_CORNER_PREFERENCE = 33;
+    public const int DWMWA_WINDOW_CORNER_PREFERENCE = 33;
 
     public const uint SWP_NOSIZE = 0x0001;
 

@@ -23,7 +23,7 @@ public sealed class Tela : Form
     /// </summary>
     const int Moldura = 0x00CF0000;
 
-    const int DWMA_USE_IMMERSIVE_DARK_MODE = 20;
+    const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
 
     const uint SWP_SHOWWINDOW = 0x0040;
 
@@ -86,11 +86,11 @@ public sealed class Tela : Form
         int canto = molde.Canto;
         if (canto != 0)
         {
-            Native.DwmSetWindowAttribute(Handle, Native.DWMA_WINDOW_CORNER_PREFERENCE, ref canto, 4);
+            Native.DwmSetWindowAttribute(Handle, Native.DWMWA_WINDOW_CORNER_PREFERENCE, ref canto, 4);
         }
 
         int noEscuro = 1;
-        Native.DwmSetWindowAttribute(Handle, DWMA_USE_IMMERSIVE_DARK_MODE, ref noEscuro, 4);
+        Native.DwmSetWindowAttribute(Handle, DWMWA_USE_IMMERSIVE_DARK_MODE, ref noEscuro, 4);
     }
 
     protected override void WndProc(ref Message mensagem)
@@ -380,7 +380,7 @@ public sealed class Tela : Form
                     Janela = todo.ToRectangle(),
                     Borda = new Padding(baixo.X - todo.Left, baixo.Y - todo.Top, todo.Right - baixo.X - cliente.Right, todo.Bottom - baixo.Y - cliente.Bottom),
                     Estilo = Native.GetWindowLong(janela, Native.GWL_STYLE),
-                    Canto = Native.DwmGetWindowAttribute(janela, Native.DWMA_WINDOW_CORNER_PREFERENCE, out int canto, 4) == 0 ? canto : 0
+                    Canto = Native.DwmGetWindowAttribute(janela, Native.DWMWA_WINDOW_CORNER_PREFERENCE, out int canto, 4) == 0 ? canto : 0
                 };
             }
 
