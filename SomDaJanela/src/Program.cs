@@ -678,14 +678,14 @@ namespace SomDaJanela
                     {
                         object control;
                         if (sessions.GetSession(i, out control) < 0) continue;
-                        var c2 = (IAudioSessionControl2)control;
+                        var session = (IAudioSessionControl2)control;
                         int state;
                         uint pid;
                         // Skips expired sessions, the system sounds session (IsSystemSoundsSession
                         // returns S_OK, which is zero, for it) and sessions with pid 0.
-                        if (c2.GetState(out state) >= 0 && state != Native.AudioStateExpired && c2.IsSystemSoundsSession() != 0 && c2.GetProcessId(out pid) >= 0 && pid != 0)
+                        if (session.GetState(out state) >= 0 && state != Native.AudioStateExpired && session.IsSystemSoundsSession() != 0 && session.GetProcessId(out pid) >= 0 && pid != 0)
                             pids.Add(pid);
-                        Marshal.ReleaseComObject(c2);
+                        Marshal.ReleaseComObject(session);
                     }
                     Marshal.ReleaseComObject(sessions);
                 }
@@ -706,12 +706,12 @@ namespace SomDaJanela
                     var pin = GCHandle.Alloc(processBuffer, GCHandleType.Pinned);
                     try
                     {
-                        int length, NTSTATUS = Native.NtQuerySystemInformation(Native.SystemProcessInformation, pin.AddrOfPinnedObject(), processBuffer.Length, out length);
-                        if (NTSTATUS >= 0) return ReadProcesses(pin.AddrOfPinnedObject());
+                        int length, status = Native.NtQuerySystemInformation(Native.SystemProcessInformation, pin.AddrOfPinnedObject(), processBuffer.Length, out length);
+                        if (status >= 0) return ReadProcesses(pin.AddrOfPinnedObject());
                         // Se a lista não coube, cresce até o tamanho pedido, com folga
                         // para os processos que nascerem entretanto.
-                        if (NTSTATUS != Native.STATUS_INFO_LENGTH_MISMATCH || grow == 3)
-                            throw new Falha("Não deu para listar os processos (0x" + NTSTATUS.ToString("X8") + ").");
+                        if (status != Native.STATUS_INFO_LENGTH_MISMATCH || grow == 3)
+                            throw new Falha("Não deu para listar os processos (0x" + status.ToString("X8") + ").");
                         processBuffer = new byte[Math.Max(length, processBuffer.Length) + 128 * 1024];
                     }
                     finally { pin.Free(); }
